@@ -5,18 +5,13 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Orm.DataEntity;
 using System.ComponentModel;
 using System;
-using Kingdee.BOS.ServiceHelper.BusinessEntity.ConvertService;
 using System.Collections.Generic;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.ServiceHelper.BusinessEntity.BOSOpenService;
-using Kingdee.BOS.Core.Metadata.DataEntityElement;
-using Kingdee.BOS.ServiceHelper.BusinessEntity.QueryService;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args;
 using Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn;
 using System.Linq;
-using Kingdee.BOS.Cache;
 
 namespace CYTEVIO.K3.PM.FB.Service.PlugIn
 {

@@ -7,11 +7,7 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.Bill.PlugIn;
-using Kingdee.BOS.Core.Bill.PlugIn.Args;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.ServiceHelper.BusinessEntity.CommonService.NumberService;
-using Kingdee.BOS.KDThread;
 
 namespace CYTEVIO.K3.PM.FB.Service.PlugIn
 {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
-using Kingdee.BOS.ComponentModel;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
