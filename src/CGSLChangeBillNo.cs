@@ -42,11 +42,10 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 DynamicObject view = (DynamicObject)item;
                 object oBillNo = view["BillNo"];
                 object oBillType = view["BillTypeId_Id"];
-                // A bill not in status C ends the whole loop, so later bills in the same batch are
-                // not processed either.
+                // A bill not in status C is skipped; the later bills of the batch still go on.
                 if (((Object)view["DocumentStatus"]).ToString() != "C")
                 {
-                    return;
+                    continue;
                 }
                 // Only receipts of this one bill type are renumbered; all other types pass through
                 // unchanged.

@@ -34,9 +34,8 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             {
                 object useState= item["F_QX_DieOut"];
                 object isForbid = item["F_QX_Disabled"];
-                // The subcontractor field must be filled; when it is empty the cast yields null
-                // and indexing it throws before the null check is reached.
-                object supplierId= (item["F_QX_SubConstantID"] as DynamicObject)["Id"];
+                // An empty subcontractor field gives a null id, and the check below skips the bill.
+                object supplierId= (item["F_QX_SubConstantID"] as DynamicObject)?["Id"];
                 object conclusionType = item["F_QX_Conclusion"];
                 if (supplierId!=null)
                 {

@@ -54,9 +54,9 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     }
                     else
                     {
-                        // Scanning stops at the first entry without a declaration-ledger ID, so
-                        // any later entries that do have one are not updated.
-                        break;
+                        // An entry without a declaration-ledger ID is skipped; the later entries
+                        // that have one are still updated.
+                        continue;
                     }
                 }       
             }              

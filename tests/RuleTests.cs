@@ -10,11 +10,10 @@ namespace Tests
     public class RuleTests
     {
         [Fact]
-        public void CGSLChangeBillNoLeavesOtherBillTypesAndReceiptsWithoutStockReceipt()
+        public void CGSLChangeBillNoLeavesOtherBillTypesUnapprovedBillsAndReceiptsWithoutStockReceipt()
         {
             JsonNode issues = Run("CGSLChangeBillNo")["tables"]["T_STK_MISDELIVERY"];
-            Assert.Equal("QTCK0003", (string)issues[2]["FBILLNO"]);
-            Assert.Equal("QTCK0004", (string)issues[3]["FBILLNO"]);
+            Assert.Equal(new[] { "QTCK0003", "QTCK0004", "QTCK0005" }, new[] { 2, 3, 4 }.Select(i => (string)issues[i]["FBILLNO"]));
         }
 
         [Fact]
@@ -52,7 +51,7 @@ namespace Tests
         [Fact]
         public void YcRecGenCheckShowsAMissingLedgerEntryAsValidationError()
         {
-            JsonNode outcome = Run("YcRecGenCheckLedger", scenario => scenario["bills"][0]["PUR_ReceiveEntry"][1]["F_QX_SBEntryID"] = 899);
+            JsonNode outcome = Run("YcRecGenCheckLedger", scenario => scenario["bills"][0]["PUR_ReceiveEntry"][2]["F_QX_SBEntryID"] = 899);
             Assert.Equal("申报台账分录不存在：FID=81，FENTRYID=899", (string)outcome["errors"].AsArray().Single());
             Assert.Equal(7m, (decimal)outcome["tables"]["T_QX_SBTZENTRY"][0]["F_QX_RECEIVEQTY"]);
         }
