@@ -31,7 +31,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             // Collects every distinct source bill id over all generated bills, so the source
             // receipts can be loaded in a single query.
             var autoGenTargetSrcBillNos = new HashSet<long>();
-            // Keyed by target bill index; it is filled here but not read anywhere in this method.
+            // Keyed by target bill index: the source bill ids of each generated bill.
             var fromFormSrcEntryIds = new Dictionary<int, HashSet<long>>();
             foreach (var item in e.Result.FindByEntityKey(mf.Key))
             {
@@ -63,21 +63,23 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             // (101,102).
             string filter = $"{ e.SourceBusinessInfo.GetForm().PkFieldName} IN ({string.Join(",", autoGenTargetSrcBillNos)})";
             var load = serv.Load(Context, e.SourceBusinessInfo, selectors, OQLFilter.CreateHeadEntityFilter(filter));
-            // Only the first loaded source bill decides the bill type and the number, even when
-            // several source bills were converted together.
-            object oBillNo = load[0]["BillNo"];
-            object oBillType = load[0]["BillTypeId_Id"];
-            if (oBillType.ToString() == "5694e716758bb3")
+            // Each target bill takes the bill type and number of its own source receipt.
+            foreach (var target in e.Result.FindByEntityKey("FBillHead"))
             {
-                string sql = @"select t_STK_InStock.Fbillno from T_STK_INSTOCKENTRY
+                var source = load.First(x => fromFormSrcEntryIds[target.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
+                object oBillNo = source["BillNo"];
+                object oBillType = source["BillTypeId_Id"];
+                if (oBillType.ToString() == "5694e716758bb3")
+                {
+                    string sql = @"select t_STK_InStock.Fbillno from T_STK_INSTOCKENTRY
                                 left join t_STK_InStock on t_STK_InStock.Fid=T_STK_INSTOCKENTRY.Fid
                                 where  FSRCBILLTYPEID='PUR_ReceiveBill' and rownum<2 and T_STK_INSTOCKENTRY.Fsrcbillno=@BillNo  and FCANCELSTATUS='A'";
-                string rkbillno = DBUtils.ExecuteScalar<string>(Context, sql, null, new SqlParam("@BillNo", KDDbType.String, Convert.ToString(oBillNo)));
-                if (rkbillno != null)
-                {
-                    // Only the first header in the result is renamed, with the same _1 suffix that
-                    // CGSLChangeBillNo applies on approval.
-                    e.Result.FindByEntityKey("FBillHead")[0]["BillNo"] = rkbillno.Trim() + "_1";
+                    string rkbillno = DBUtils.ExecuteScalar<string>(Context, sql, null, new SqlParam("@BillNo", KDDbType.String, Convert.ToString(oBillNo)));
+                    if (rkbillno != null)
+                    {
+                        // The same _1 suffix that CGSLChangeBillNo applies on approval.
+                        target["BillNo"] = rkbillno.Trim() + "_1";
+                    }
                 }
             }
         }

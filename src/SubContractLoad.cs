@@ -16,8 +16,8 @@ using Kingdee.BOS.ServiceHelper;
 namespace CYTEVIO.K3.PM.FB.Service.PlugIn
 {
     /// <summary>
-    /// Conversion plug-in that fills the generated document's header with data from the main
-    /// contract named in the first loaded source bill.
+    /// Conversion plug-in that fills each generated document's header with data from the main
+    /// contract named in its source bill.
     /// </summary>
     [Description("工程分包合同单据转换插件")]
     public class SubContractLoad : Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.AbstractConvertPlugIn
@@ -74,27 +74,28 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             // link rows exist the list is empty and the filter reads "IN ()".
             string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", num));
             Kingdee.BOS.Orm.DataEntity.DynamicObject[] load = service.Load(base.Context, e.SourceBusinessInfo, selectorItemInfoList, OQLFilter.CreateHeadEntityFilter(filterString));  // 根据一个SELECT语句，           
-            QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
-            queryBuilderParemeter.FormId = "QX_PM_ConstructionContractReview";
-            // Only load[0] is consulted, so when several source bills convert together every
-            // target header gets the first bill's main contract.
-            queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((load[0]["F_QX_ContractBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
-            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
-            Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
-            var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
+            // Each target header takes the main contract of its own source bill, found through the
+            // per-bill id sets.
+            foreach (ExtendedDataEntity result in e.Result.FindByEntityKey("FBillHead"))
+            {
+                DynamicObject source = load.First(x => dictionary[result.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
+                QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
+                queryBuilderParemeter.FormId = "QX_PM_ConstructionContractReview";
+                queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((source["F_QX_ContractBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
+                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
+                Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
+                var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
 
-            // Only the first header is written, even when the conversion yields more than one
-            // target bill.
-            var result = e.Result.FindByEntityKey("FBillHead")[0];
-            result["F_QX_MainContractInvoiceType_Id"] = dsDatas.First()["F_QX_InvoiceType_Id"];
-            result["F_QX_MainContractInvoiceType"] = dsDatas.First()["F_QX_InvoiceType"];
-            // The direct cast to DateTime throws if the agreed end date is empty.
-            result["F_QX_MainContractEndDate"] = (DateTime)dsDatas.First()["F_QX_AgreedEndDate"];
-            // Requires both the project and its project manager to be set on the main contract; a
-            // null at either step throws.
-            result["F_QX_Principal"] = ((dsDatas[0]["FProjectId"] as DynamicObject)["F_QX_ProjectManager"] as DynamicObject)["Name"].ToString();
-            result["F_QX_MainContractSum"] = dsDatas[0]["F_QX_NowAmount"];
-            result["F_QX_MainPaymentClause"] = dsDatas[0]["F_QX_PaymentClause"];
+                result["F_QX_MainContractInvoiceType_Id"] = dsDatas.First()["F_QX_InvoiceType_Id"];
+                result["F_QX_MainContractInvoiceType"] = dsDatas.First()["F_QX_InvoiceType"];
+                // An empty agreed end date stays empty.
+                result["F_QX_MainContractEndDate"] = (DateTime?)dsDatas.First()["F_QX_AgreedEndDate"];
+                // Without a project or a project manager on the main contract the principal stays
+                // empty.
+                result["F_QX_Principal"] = ((dsDatas[0]["FProjectId"] as DynamicObject)?["F_QX_ProjectManager"] as DynamicObject)?["Name"]?.ToString();
+                result["F_QX_MainContractSum"] = dsDatas[0]["F_QX_NowAmount"];
+                result["F_QX_MainPaymentClause"] = dsDatas[0]["F_QX_PaymentClause"];
+            }
         }
 
         /// <summary>

@@ -24,8 +24,8 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
     {
         /// <summary>
         /// The supplier step and the main-contract step are independent: a missing subcontractor
-        /// skips only the bank fields, and a missing main contract returns before the amounts are
-        /// set.
+        /// skips only the bank fields, and a missing main contract skips the amounts of that
+        /// bill.
         /// </summary>
         public override void AfterConvert(Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args.AfterConvertEventArgs e)
         {
@@ -63,60 +63,64 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             selectorItemInfoList.Add(new SelectorItemInfo("F_QX_MainConBase"));  // 主合同(基础分包合同)
             selectorItemInfoList.Add(new SelectorItemInfo("F_QX_Subcontractors"));  // 分包商
 
-            // Ids are joined into an IN list, e.g. {7, 9} gives "FID IN (7,9)". All later lookups
-            // use only load[0].
+            // Ids are joined into an IN list, e.g. {7, 9} gives "FID IN (7,9)".
             string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", num));
             Kingdee.BOS.Orm.DataEntity.DynamicObject[] load = service.Load(base.Context, e.SourceBusinessInfo, selectorItemInfoList, OQLFilter.CreateHeadEntityFilter(filterString));  // 根据一个SELECT语句，           
-            if (load[0]["F_QX_Subcontractors"] != null)
+            // Each target bill takes the subcontractor and main contract of its own source bill,
+            // found through the per-bill id sets.
+            foreach (ExtendedDataEntity result in e.Result.FindByEntityKey("FBillHead"))
             {
-                QueryBuilderParemeter queryBuilderParemeter0 = new QueryBuilderParemeter();
-                queryBuilderParemeter0.FormId = "BD_Supplier";
-                // Single quotes in the supplier number are doubled so the value stays one SQL
-                // string literal.
-                queryBuilderParemeter0.FilterClauseWihtKey = string.Format(" FNumber = '{0}'", Convert.ToString((load[0]["F_QX_Subcontractors"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
-                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata0 = MetaDataServiceHelper.Load(base.Context, "BD_Supplier") as Kingdee.BOS.Core.Metadata.FormMetadata;
-                Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas0 = BusinessDataServiceHelper.Load(Context, formMetadata0.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter0);
-                // The supplier must be found by number, or First() throws.
-                var entryDatas0 = dsDatas0.First()["SupplierBank"] as DynamicObjectCollection;
-                // Every default account is written in turn, so if several are flagged default the
-                // last one in the collection wins. With none flagged, the bank fields keep their
-                // converted values.
-                foreach (var item in entryDatas0)
+                DynamicObject source = load.First(x => dictionary[result.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
+                if (source["F_QX_Subcontractors"] != null)
                 {
-                    if ((bool)item["IsDefault"])
+                    QueryBuilderParemeter queryBuilderParemeter0 = new QueryBuilderParemeter();
+                    queryBuilderParemeter0.FormId = "BD_Supplier";
+                    // Single quotes in the supplier number are doubled so the value stays one SQL
+                    // string literal.
+                    queryBuilderParemeter0.FilterClauseWihtKey = string.Format(" FNumber = '{0}'", Convert.ToString((source["F_QX_Subcontractors"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
+                    Kingdee.BOS.Core.Metadata.FormMetadata formMetadata0 = MetaDataServiceHelper.Load(base.Context, "BD_Supplier") as Kingdee.BOS.Core.Metadata.FormMetadata;
+                    Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas0 = BusinessDataServiceHelper.Load(Context, formMetadata0.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter0);
+                    // The supplier must be found by number, or First() throws.
+                    var entryDatas0 = dsDatas0.First()["SupplierBank"] as DynamicObjectCollection;
+                    // Every default account is written in turn, so if several are flagged default the
+                    // last one in the collection wins. With none flagged, the bank fields keep their
+                    // converted values.
+                    foreach (var item in entryDatas0)
                     {
-                        e.Result.FindByEntityKey("FBillHead")[0]["BANKACCOUNTNAMET"] = item["BankHolder"];
-                        e.Result.FindByEntityKey("FBillHead")[0]["F_QX_ZH"] = item["BankCode"];
-                        // ToString() throws if the default account has no bank name.
-                        e.Result.FindByEntityKey("FBillHead")[0]["F_QX_KHH"] = item["OpenBankName"].ToString();
+                        if ((bool)item["IsDefault"])
+                        {
+                            result["BANKACCOUNTNAMET"] = item["BankHolder"];
+                            result["F_QX_ZH"] = item["BankCode"];
+                            // A default account without a bank name leaves the bank name empty.
+                            result["F_QX_KHH"] = item["OpenBankName"]?.ToString();
+                        }
                     }
                 }
+                // Without a main contract the amount fields keep whatever the conversion rules
+                // produced.
+                if (source["F_QX_MainConBase"] == null)
+                {
+                    continue;
+                }
+                QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
+                queryBuilderParemeter.FormId = "QX_PM_ConstructionContractReview";
+                queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((source["F_QX_MainConBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
+                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
+                Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
+                var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
+                // Copies the main contract's current amount, invoiced amount and paid amount.
+                result["F_QX_phtAmount"] = dsDatas.First()["F_QX_NowAmount"];
+                result["F_QX_billamount"] = dsDatas.First()["F_QX_Invoicing"];
+                result["F_QX_paysum"] = dsDatas.First()["F_QX_Paymented"];
+                // The applied and checked amounts always start at zero on the new document.
+                result["F_QX_applyamount"] = 0;
+                result["F_QX_Checksamount"] = 0;
             }
-            // Without a main contract the amount fields keep whatever the conversion rules
-            // produced.
-            if (load[0]["F_QX_MainConBase"] == null)
-            {
-                return;
-            }
-            QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
-            queryBuilderParemeter.FormId = "QX_PM_ConstructionContractReview";
-            queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((load[0]["F_QX_MainConBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
-            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
-            Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
-            var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
-            // Copies the main contract's current amount, invoiced amount and paid amount.
-            e.Result.FindByEntityKey("FBillHead")[0]["F_QX_phtAmount"] = dsDatas.First()["F_QX_NowAmount"];
-            e.Result.FindByEntityKey("FBillHead")[0]["F_QX_billamount"] = dsDatas.First()["F_QX_Invoicing"];
-            e.Result.FindByEntityKey("FBillHead")[0]["F_QX_paysum"] = dsDatas.First()["F_QX_Paymented"];
-            // The applied and checked amounts always start at zero on the new document.
-            e.Result.FindByEntityKey("FBillHead")[0]["F_QX_applyamount"] = 0;
-            e.Result.FindByEntityKey("FBillHead")[0]["F_QX_Checksamount"] = 0;
-
         }
 
         /// <summary>
-        /// Both reference fields must be in the source query; otherwise the reads of load[0] above
-        /// find no value.
+        /// Both reference fields must be in the source query; otherwise the reads of the source bills
+        /// above find no value.
         /// </summary>
         public override void OnQueryBuilderParemeter(Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.Args.QueryBuilderParemeterEventArgs e)
         {

@@ -66,45 +66,48 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             
             
             //从清单工程里带字段到招标页面
-            QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
-            queryBuilderParemeter.FormId = "SD_PM_GCLQD";
-            // The bill of quantities is looked up by the first source bill's id, so only one
-            // source bill is supported per run.
-            queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FId = '{0}'", (load[0]["Id"]));
-            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "SD_PM_GCLQD") as Kingdee.BOS.Core.Metadata.FormMetadata;
-            Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
-            var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
-
-            var result = e.Result.FindByEntityKey("FBillHead")[0];
-            var entry = result["FEntity"] as DynamicObjectCollection;
-            // i walks the target entries and the quantity lines in parallel. The order of both
-            // lists must match, and there must be at least as many quantity lines as target
-            // entries, or the index overruns.
-            int i = 0;
-
-            List<Object> ls = new List<object>();
-            decimal nfbsum = 0;
-            //根据分录
-            foreach (var ent in entry)
+            // Each target bill is linked and totalled from the bill of quantities it came from,
+            // found through the per-bill id sets.
+            foreach (ExtendedDataEntity result in e.Result.FindByEntityKey("FBillHead"))
             {
-                object sourceEntryId = new object();
-                // Takes the first link row of the matching quantity line; Sid is treated as the id
-                // of the entry it came from.
-                sourceEntryId = ((entryDatas[i]["FEntity_Link"])as DynamicObjectCollection)[0]["Sid"];
-                ent["F_QX_EntriyId"] = sourceEntryId;
-                // The amount is added once per distinct source entry, so a repeated entry is not
-                // counted twice. With amounts 100, 100 and 50 for entries A, A and B, the total is
-                // 150.
-                if (!ls.Contains(sourceEntryId))
+                DynamicObject source = load.First(x => dictionary[result.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
+                QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
+                queryBuilderParemeter.FormId = "SD_PM_GCLQD";
+                queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FId = '{0}'", (source["Id"]));
+                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "SD_PM_GCLQD") as Kingdee.BOS.Core.Metadata.FormMetadata;
+                Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
+                var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
+
+                var entry = result["FEntity"] as DynamicObjectCollection;
+                // i walks the target entries and the quantity lines in parallel. The order of both
+                // lists must match, and there must be at least as many quantity lines as target
+                // entries, or the index overruns.
+                int i = 0;
+
+                List<Object> ls = new List<object>();
+                decimal nfbsum = 0;
+                //根据分录
+                foreach (var ent in entry)
                 {
-                    // The unboxing cast throws if FNFBAmount is null or holds a type other than
-                    // decimal.
-                    nfbsum += (decimal)(ent["FNFBAmount"]);
-                    ls.Add(sourceEntryId);
+                    object sourceEntryId = new object();
+                    // Takes the first link row of the matching quantity line; Sid is treated as the id
+                    // of the entry it came from.
+                    sourceEntryId = ((entryDatas[i]["FEntity_Link"])as DynamicObjectCollection)[0]["Sid"];
+                    ent["F_QX_EntriyId"] = sourceEntryId;
+                    // The amount is added once per distinct source entry, so a repeated entry is not
+                    // counted twice. With amounts 100, 100 and 50 for entries A, A and B, the total is
+                    // 150.
+                    if (!ls.Contains(sourceEntryId))
+                    {
+                        // The unboxing cast throws if FNFBAmount is null or holds a type other than
+                        // decimal.
+                        nfbsum += (decimal)(ent["FNFBAmount"]);
+                        ls.Add(sourceEntryId);
+                    }
+                    i= i + 1;
                 }
-                i= i + 1;
+                result["F_QX_Nfbcbhj"] = nfbsum;
             }
-            result["F_QX_Nfbcbhj"] = nfbsum;
         }
     }
 }

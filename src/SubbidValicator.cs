@@ -29,15 +29,15 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 var F_QX_NewSuccessRate = item.DataEntity["F_QX_NewSuccessRate"];
                 var F_QX_ChangType = item.DataEntity["F_QX_ChangType"];
                 // Only change type 2 is checked; all other types pass without any check.
-                if (F_QX_ChangType.ToString() == "2")
+                if (Convert.ToString(F_QX_ChangType) == "2")
                 {
-                    // Values are compared as strings, so the compared fields must be non-null or
-                    // ToString throws; an empty salesman counts as no change.
+                    // Values are compared as strings; an empty new value, like an empty salesman,
+                    // counts as no change.
                     if (F_QX_NewSalesMan == null
-                        && F_QX_Decimal.ToString() == F_QX_NewGrossProfitRate.ToString()
-                        && FEstimateIncome.ToString() == F_QX_NewAmount.ToString()
-                        && F_QX_NewDate.ToString() == FDealDate.ToString()
-                        && FBillSuccessRate.ToString() == F_QX_NewSuccessRate.ToString()
+                        && (F_QX_NewGrossProfitRate == null || Convert.ToString(F_QX_Decimal) == Convert.ToString(F_QX_NewGrossProfitRate))
+                        && (F_QX_NewAmount == null || Convert.ToString(FEstimateIncome) == Convert.ToString(F_QX_NewAmount))
+                        && (F_QX_NewDate == null || Convert.ToString(F_QX_NewDate) == Convert.ToString(FDealDate))
+                        && (F_QX_NewSuccessRate == null || Convert.ToString(FBillSuccessRate) == Convert.ToString(F_QX_NewSuccessRate))
                         )
                     {
                         // The error is fatal, so it blocks the operation for this bill.

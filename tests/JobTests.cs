@@ -30,7 +30,7 @@ namespace Tests
         [Fact]
         public void CGSLConvertPlugInNumbersTheIssueAfterTheStockReceipt()
         {
-            Assert.Equal("CGRK0001_1", (string)Run("CGSLConvertPlugIn")["bills"][0]["BillNo"]);
+            Assert.Equal(new[] { "CGRK0001_1", "CGRK0002_1" }, Run("CGSLConvertPlugIn")["bills"].AsArray().Select(bill => (string)bill["BillNo"]));
         }
 
         [Fact]
@@ -72,28 +72,31 @@ namespace Tests
         [Fact]
         public void SubContractLoadFillsTheHeaderFromTheMainContract()
         {
-            JsonNode bill = Run("SubContractLoad")["bills"][0];
+            JsonNode bills = Run("SubContractLoad")["bills"];
+            JsonNode bill = bills[0];
             Assert.Equal("FP01", (string)bill["F_QX_MainContractInvoiceType_Id"]);
             Assert.Equal("2026-12-31T00:00:00", (string)bill["F_QX_MainContractEndDate"]);
             Assert.Equal("张三", (string)bill["F_QX_Principal"]);
             Assert.Equal(1200000m, (decimal)bill["F_QX_MainContractSum"]);
             Assert.Equal("按月进度付款80%", (string)bill["F_QX_MainPaymentClause"]);
+            // The second bill's main contract has no end date and no project.
+            Assert.Equal(new[] { "FP02", null, null, "500000", "竣工后一次付清" }, new[] { "F_QX_MainContractInvoiceType_Id", "F_QX_MainContractEndDate", "F_QX_Principal", "F_QX_MainContractSum", "F_QX_MainPaymentClause" }.Select(key => bills[1][key]?.ToString()));
         }
 
         [Fact]
         public void SubPayBillTakesTheDefaultBankAccountAndTheMainContractTotals()
         {
-            JsonNode bill = Run("SubPayBill")["bills"][0];
-            Assert.Equal(new[] { "乙公司", "6222", "建行北京分行" }, new[] { "BANKACCOUNTNAMET", "F_QX_ZH", "F_QX_KHH" }.Select(key => (string)bill[key]));
-            Assert.Equal(new[] { 1200000m, 300000m, 250000m, 0, 0 }, new[] { "F_QX_phtAmount", "F_QX_billamount", "F_QX_paysum", "F_QX_applyamount", "F_QX_Checksamount" }.Select(key => (decimal)bill[key]));
+            JsonNode bills = Run("SubPayBill")["bills"];
+            Assert.Equal(new[] { "乙公司", "6222", "建行北京分行", "丙公司", "6228", null }, new[] { 0, 1 }.SelectMany(i => new[] { "BANKACCOUNTNAMET", "F_QX_ZH", "F_QX_KHH" }.Select(key => (string)bills[i][key])));
+            Assert.Equal(new[] { 1200000m, 300000m, 250000m, 0, 0, 500000m, 100000m, 50000m, 0, 0 }, new[] { 0, 1 }.SelectMany(i => new[] { "F_QX_phtAmount", "F_QX_billamount", "F_QX_paysum", "F_QX_applyamount", "F_QX_Checksamount" }.Select(key => (decimal)bills[i][key])));
         }
 
         [Fact]
         public void SubTenderLoadLinksEachEntryAndTotalsTheNotSubcontractedAmount()
         {
-            JsonNode bill = Run("SubTenderLoad")["bills"][0];
-            Assert.Equal(new[] { 501m, 501m, 502m }, bill["FEntity"].AsArray().Select(entry => (decimal)entry["F_QX_EntriyId"]));
-            Assert.Equal(150m, (decimal)bill["F_QX_Nfbcbhj"]);
+            JsonNode bills = Run("SubTenderLoad")["bills"];
+            Assert.Equal(new[] { 501m, 501m, 502m, 503m }, bills.AsArray().SelectMany(bill => bill["FEntity"].AsArray()).Select(entry => (decimal)entry["F_QX_EntriyId"]));
+            Assert.Equal(new[] { 150m, 70m }, bills.AsArray().Select(bill => (decimal)bill["F_QX_Nfbcbhj"]));
         }
 
         [Fact]
@@ -102,6 +105,8 @@ namespace Tests
             JsonNode outcome = Run("SubbidPlugIn");
             Assert.Equal("保存失败，请填写新销售员,新毛利率，新预计成交金额，新预计成交日期，新跟储单成功率中至少一项。", (string)outcome["errors"].AsArray().Single());
             Assert.Equal("BG002", (string)outcome["bills"].AsArray().Single()["BillNo"]);
+            // A blank new date counts as no change.
+            Assert.Single(Run("SubbidPlugIn", scenario => scenario["bills"][0]["FEntity"][0]["F_QX_NewDate"] = null)["errors"].AsArray());
         }
 
         [Fact]
