@@ -49,6 +49,11 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 reviewPara.FilterClauseWihtKey = string.Format("F_QX_ContractNo = '{0}' and F_QX_DeviceType='{1}' ", ContractBillNo.Replace("'", "''"), ToolsClass.ToolsClass.AssistantDataConvert(Context, "FNumber = 'BZB'", "FEntryID", "设备清单类型"));
                 var reviewSheetFormObj = MetaDataServiceHelper.Load(Context, "QX_PM_ReviewDeviceList") as FormMetadata;
                 DynamicObject[] reviewSheetObjs = BusinessDataServiceHelper.Load(Context, reviewSheetFormObj.BusinessInfo.GetDynamicObjectType(), reviewPara);
+                // A contract without an equipment list of this type has no quantities to move.
+                if (reviewSheetObjs.Length == 0)
+                {
+                    continue;
+                }
                 // Only the first matching equipment list is updated and saved.
                 DynamicObjectCollection reviewSheetFEntity = reviewSheetObjs.First()["FEntity"] as DynamicObjectCollection;
                 List<string> list = new List<string>();
