@@ -258,6 +258,11 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     strResult = strResult + string.Format("保存失败：{0}", strbuilder.ToString());
                 }
             }
+            // A failed save fails the approval with the collected messages.
+            if (strResult != "")
+            {
+                throw new KDException("", strResult);
+            }
             return null;
         }
 
