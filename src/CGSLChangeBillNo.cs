@@ -39,11 +39,10 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             base.BeginOperationTransaction(e);
             foreach (var item in e.DataEntitys)
             {
-                DynamicObject view = (DynamicObject)item;
-                object oBillNo = view["BillNo"];
-                object oBillType = view["BillTypeId_Id"];
+                object oBillNo = item["BillNo"];
+                object oBillType = item["BillTypeId_Id"];
                 // A bill not in status C is skipped; the later bills of the batch still go on.
-                if (((Object)view["DocumentStatus"]).ToString() != "C")
+                if (item["DocumentStatus"].ToString() != "C")
                 {
                     continue;
                 }

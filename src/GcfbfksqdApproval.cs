@@ -34,7 +34,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 {
                     // Every plan row for the same subcontract bill is overwritten, not just the
                     // first one.
-                    if (((object)subdto["F_QX_SubContractBill"]).ToString() == ((object)item["F_QX_subpid"]).ToString())
+                    if (subdto["F_QX_SubContractBill"].ToString() == item["F_QX_subpid"].ToString())
                     {
                         //回写结算日期
                         subdto["F_QX_BalanceDate"] = item["FCreateDate"];

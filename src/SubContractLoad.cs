@@ -22,8 +22,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
     [Description("工程分包合同单据转换插件")]
     public class SubContractLoad : Kingdee.BOS.Core.Metadata.ConvertElement.PlugIn.AbstractConvertPlugIn
     {
-        private Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection objs;
-
         /// <summary>
         /// Runs after the target bills are built. It reads back the source bills' main-contract
         /// reference and copies invoice type, end date, manager, amount and payment clause into the
@@ -84,7 +82,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((source["F_QX_ContractBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
                 Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
                 Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
-                var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
 
                 result["F_QX_MainContractInvoiceType_Id"] = dsDatas.First()["F_QX_InvoiceType_Id"];
                 result["F_QX_MainContractInvoiceType"] = dsDatas.First()["F_QX_InvoiceType"];

@@ -107,7 +107,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((source["F_QX_MainConBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
                 Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
                 Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
-                var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
                 // Copies the main contract's current amount, invoiced amount and paid amount.
                 result["F_QX_phtAmount"] = dsDatas.First()["F_QX_NowAmount"];
                 result["F_QX_billamount"] = dsDatas.First()["F_QX_Invoicing"];

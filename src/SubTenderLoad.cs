@@ -73,7 +73,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 DynamicObject source = load.First(x => dictionary[result.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
                 QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
                 queryBuilderParemeter.FormId = "SD_PM_GCLQD";
-                queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FId = '{0}'", (source["Id"]));
+                queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FId = '{0}'", source["Id"]);
                 Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "SD_PM_GCLQD") as Kingdee.BOS.Core.Metadata.FormMetadata;
                 Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
                 var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
@@ -89,10 +89,9 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 //根据分录
                 foreach (var ent in entry)
                 {
-                    object sourceEntryId = new object();
                     // Takes the first link row of the matching quantity line; Sid is treated as the id
                     // of the entry it came from.
-                    sourceEntryId = ((entryDatas[i]["FEntity_Link"])as DynamicObjectCollection)[0]["Sid"];
+                    object sourceEntryId = (entryDatas[i]["FEntity_Link"] as DynamicObjectCollection)[0]["Sid"];
                     ent["F_QX_EntriyId"] = sourceEntryId;
                     // The amount is added once per distinct source entry, so a repeated entry is not
                     // counted twice. With amounts 100, 100 and 50 for entries A, A and B, the total is
@@ -101,7 +100,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     {
                         // The unboxing cast throws if FNFBAmount is null or holds a type other than
                         // decimal.
-                        nfbsum += (decimal)(ent["FNFBAmount"]);
+                        nfbsum += (decimal)ent["FNFBAmount"];
                         ls.Add(sourceEntryId);
                     }
                     i= i + 1;

@@ -173,7 +173,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     // the material fields would also be requested from the stock form.
                     parameter.SelectItems.Clear();
                     // 物料赋值
-                    dynamicObject2["MATERIALID_ID"] = strMaterialID.ToString();
+                    dynamicObject2["MATERIALID_ID"] = strMaterialID;
                     // 其他信息赋值
                     dynamicObject2["STOCKSTATUSID_ID"] = 10000;//库存状态                                                                                                    
                     //查询目标组织下编码为项目编号的仓库ID
