@@ -30,26 +30,26 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             var detail = e.TargetBusinessInfo.GetEntity(targetForm.LinkSet.LinkEntitys[0].Key);
             // Collects every distinct source bill id over all generated bills, so the source
             // receipts can be loaded in a single query.
-            var autoGenTargetSrcBillNos = new HashSet<long>();
+            var srcBillIds = new HashSet<long>();
             // Keyed by target bill index: the source bill ids of each generated bill.
-            var fromFormSrcEntryIds = new Dictionary<int, HashSet<long>>();
+            var fromFormSrcBillIds = new Dictionary<int, HashSet<long>>();
             foreach (var item in e.Result.FindByEntityKey(mf.Key))
             {
                 var index = item.DataEntityIndex;
-                if (!fromFormSrcEntryIds.ContainsKey(index))
+                if (!fromFormSrcBillIds.ContainsKey(index))
                 {
-                    fromFormSrcEntryIds.Add(index, new HashSet<long>());
+                    fromFormSrcBillIds.Add(index, new HashSet<long>());
                 }
                 foreach (var row in detail.DynamicProperty.GetValue(item.DataEntity) as DynamicObjectCollection)
                 {
                     var srcbillid = Convert.ToInt64(row["SBillId"]);
-                    if (!autoGenTargetSrcBillNos.Contains(srcbillid))
+                    if (!srcBillIds.Contains(srcbillid))
                     {
-                        autoGenTargetSrcBillNos.Add(srcbillid);
+                        srcBillIds.Add(srcbillid);
                     }
-                    if (!fromFormSrcEntryIds[index].Contains(srcbillid))
+                    if (!fromFormSrcBillIds[index].Contains(srcbillid))
                     {
-                        fromFormSrcEntryIds[index].Add(srcbillid);
+                        fromFormSrcBillIds[index].Add(srcbillid);
                     }
                 }
             }
@@ -61,12 +61,12 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             selectors.Add(new SelectorItemInfo("FBillTypeId"));
             // The ids are numeric, so joining them yields a plain IN list, for example FID IN
             // (101,102).
-            string filter = $"{ e.SourceBusinessInfo.GetForm().PkFieldName} IN ({string.Join(",", autoGenTargetSrcBillNos)})";
+            string filter = $"{ e.SourceBusinessInfo.GetForm().PkFieldName} IN ({string.Join(",", srcBillIds)})";
             var load = serv.Load(Context, e.SourceBusinessInfo, selectors, OQLFilter.CreateHeadEntityFilter(filter));
             // Each target bill takes the bill type and number of its own source receipt.
             foreach (var target in e.Result.FindByEntityKey("FBillHead"))
             {
-                var source = load.First(x => fromFormSrcEntryIds[target.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
+                var source = load.First(x => fromFormSrcBillIds[target.DataEntityIndex].Contains(Convert.ToInt64(x["Id"])));
                 object oBillNo = source["BillNo"];
                 object oBillType = source["BillTypeId_Id"];
                 if (oBillType.ToString() == "5694e716758bb3")

@@ -22,14 +22,14 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             foreach (var item in e.DataEntitys)
             {
                 //读取月度支付计划
-                QueryBuilderParemeter applyPara = new QueryBuilderParemeter();
-                applyPara.FormId = "QX_PM_MonPaymentPlan";
+                QueryBuilderParemeter planPara = new QueryBuilderParemeter();
+                planPara.FormId = "QX_PM_MonPaymentPlan";
                 // The plan is found by the bill number stored on the request; First() throws if no
                 // plan matches.
-                applyPara.FilterClauseWihtKey = string.Format("FBILLNO = '{0}'", Convert.ToString(item["F_QX_SourceBillNo"]).Replace("'", "''"));
-                var reviewFormObj = MetaDataServiceHelper.Load(Context, "QX_PM_MonPaymentPlan") as FormMetadata;
-                DynamicObject[] reviewObjs = BusinessDataServiceHelper.Load(Context, reviewFormObj.BusinessInfo.GetDynamicObjectType(), applyPara);
-                DynamicObjectCollection fEntity = reviewObjs.First()["FEntity"] as DynamicObjectCollection;
+                planPara.FilterClauseWihtKey = string.Format("FBILLNO = '{0}'", Convert.ToString(item["F_QX_SourceBillNo"]).Replace("'", "''"));
+                var planFormObj = MetaDataServiceHelper.Load(Context, "QX_PM_MonPaymentPlan") as FormMetadata;
+                DynamicObject[] planObjs = BusinessDataServiceHelper.Load(Context, planFormObj.BusinessInfo.GetDynamicObjectType(), planPara);
+                DynamicObjectCollection fEntity = planObjs.First()["FEntity"] as DynamicObjectCollection;
                 foreach (DynamicObject subdto in fEntity)
                 {
                     // Every plan row for the same subcontract bill is overwritten, not just the
@@ -43,7 +43,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     }
                 }
                 // The plan is saved even when no row matched.
-                ToolsClass.ToolsClass.SaveData(reviewObjs.First(), Context, "QX_PM_MonPaymentPlan");
+                ToolsClass.ToolsClass.SaveData(planObjs.First(), Context, "QX_PM_MonPaymentPlan");
             }
         }
         public override void OnPreparePropertys(Kingdee.BOS.Core.DynamicForm.PlugIn.Args.PreparePropertysEventArgs e)

@@ -34,7 +34,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             // holds the link entries.
             Entity parentEntity = e.TargetBusinessInfo.GetEntity(form1.LinkSet.LinkEntitys[0].ParentEntityKey);  // 根据parentEntityKey获取目标单据中表头的实体标识
             Entity entity = e.TargetBusinessInfo.GetEntity(form1.LinkSet.LinkEntitys[0].Key);  // 根据key找到目标单据实体集合中的实体标识(分录) 
-            HashSet<long> num = new HashSet<long>();
+            HashSet<long> srcBillIds = new HashSet<long>();
             Dictionary<int,HashSet<long>> dictionary = new Dictionary<int, HashSet<long>>();
             // One extended entity per target bill; DataEntityIndex keys the per-bill set of source
             // ids.
@@ -52,9 +52,9 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     // SBillId is the source bill id recorded on each link row; the set drops
                     // duplicates when several rows point at the same bill.
                     long item = Convert.ToInt64(dynamicObject["SBillId"]);
-                    if (!num.Contains(item))
+                    if (!srcBillIds.Contains(item))
                     {
-                        num.Add(item);
+                        srcBillIds.Add(item);
                     }
                     if (!dictionary[dataEntityIndex].Contains(item))
                     {
@@ -70,7 +70,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
 
             // The ids are joined as bare numbers, e.g. {101, 205} gives "FID IN (101,205)". If no
             // link rows exist the list is empty and the filter reads "IN ()".
-            string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", num));
+            string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", srcBillIds));
             Kingdee.BOS.Orm.DataEntity.DynamicObject[] load = service.Load(base.Context, e.SourceBusinessInfo, selectorItemInfoList, OQLFilter.CreateHeadEntityFilter(filterString));  // 根据一个SELECT语句，           
             // Each target header takes the main contract of its own source bill, found through the
             // per-bill id sets.

@@ -32,7 +32,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             Form form1 = e.TargetBusinessInfo.GetForm();  // 获取当前插件操作的目标单据
             Entity parentEntity = e.TargetBusinessInfo.GetEntity(form1.LinkSet.LinkEntitys[0].ParentEntityKey);  // 根据parentEntityKey获取目标单据中表头的实体标识
             Entity entity = e.TargetBusinessInfo.GetEntity(form1.LinkSet.LinkEntitys[0].Key);  // 根据key找到目标单据实体集合中的实体标识(分录) 
-            HashSet<long> num = new HashSet<long>();
+            HashSet<long> srcBillIds = new HashSet<long>();
             Dictionary<int, HashSet<long>> dictionary = new Dictionary<int, HashSet<long>>();
             ExtendedDataEntity[] extendedDataEntityArray = e.Result.FindByEntityKey(parentEntity.Key);  // 通过数据包获取需要转换的单据的表头
             foreach (ExtendedDataEntity extendedDataEntity in extendedDataEntityArray)
@@ -46,9 +46,9 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 foreach (DynamicObject dynamicObject in dynamicObjectCollection)
                 {
                     long item = Convert.ToInt64(dynamicObject["SBillId"]);
-                    if (!num.Contains(item))
+                    if (!srcBillIds.Contains(item))
                     {
-                        num.Add(item);
+                        srcBillIds.Add(item);
                     }
                     if (!dictionary[dataEntityIndex].Contains(item))
                     {
@@ -64,7 +64,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             selectorItemInfoList.Add(new SelectorItemInfo("F_QX_Subcontractors"));  // 分包商
 
             // Ids are joined into an IN list, e.g. {7, 9} gives "FID IN (7,9)".
-            string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", num));
+            string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", srcBillIds));
             Kingdee.BOS.Orm.DataEntity.DynamicObject[] load = service.Load(base.Context, e.SourceBusinessInfo, selectorItemInfoList, OQLFilter.CreateHeadEntityFilter(filterString));  // 根据一个SELECT语句，           
             // Each target bill takes the subcontractor and main contract of its own source bill,
             // found through the per-bill id sets.

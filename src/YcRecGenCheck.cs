@@ -189,8 +189,8 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     // The warehouse is the one whose code equals the project number in the target
                     // organisation, and First() throws when none exists. The query does not depend
                     // on the entry, so every entry gets the same warehouse.
-                    string strSTOCKStatusID = stockcollection.First()["FStockID"].ToString(); // 项目编号对应的仓库
-                    dynamicObject2["FSTOCKID_ID"] = strSTOCKStatusID;
+                    string strStockID = stockcollection.First()["FStockID"].ToString(); // 项目编号对应的仓库
+                    dynamicObject2["FSTOCKID_ID"] = strStockID;
                     dynamicObject2["FUnitID_ID"] = insertrow["UnitID_ID"];
                     dynamicObject2["FQty"] = insertrow["ActlandQty"];
                     // Keeper and owner on every entry are the target organisation, while their
