@@ -72,6 +72,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             // link rows exist the list is empty and the filter reads "IN ()".
             string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", srcBillIds));
             Kingdee.BOS.Orm.DataEntity.DynamicObject[] load = service.Load(base.Context, e.SourceBusinessInfo, selectorItemInfoList, OQLFilter.CreateHeadEntityFilter(filterString));  // 根据一个SELECT语句，           
+            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
             // Each target header takes the main contract of its own source bill, found through the
             // per-bill id sets.
             foreach (ExtendedDataEntity result in e.Result.FindByEntityKey("FBillHead"))
@@ -80,7 +81,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
                 queryBuilderParemeter.FormId = "QX_PM_ConstructionContractReview";
                 queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((source["F_QX_ContractBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
-                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
                 Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
 
                 result["F_QX_MainContractInvoiceType_Id"] = dsDatas.First()["F_QX_InvoiceType_Id"];

@@ -66,6 +66,8 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             // Ids are joined into an IN list, e.g. {7, 9} gives "FID IN (7,9)".
             string filterString = string.Format("{0} IN ({1})", e.SourceBusinessInfo.GetForm().PkFieldName, string.Join(",", srcBillIds));
             Kingdee.BOS.Orm.DataEntity.DynamicObject[] load = service.Load(base.Context, e.SourceBusinessInfo, selectorItemInfoList, OQLFilter.CreateHeadEntityFilter(filterString));  // 根据一个SELECT语句，           
+            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata0 = MetaDataServiceHelper.Load(base.Context, "BD_Supplier") as Kingdee.BOS.Core.Metadata.FormMetadata;
+            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
             // Each target bill takes the subcontractor and main contract of its own source bill,
             // found through the per-bill id sets.
             foreach (ExtendedDataEntity result in e.Result.FindByEntityKey("FBillHead"))
@@ -78,7 +80,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                     // Single quotes in the supplier number are doubled so the value stays one SQL
                     // string literal.
                     queryBuilderParemeter0.FilterClauseWihtKey = string.Format(" FNumber = '{0}'", Convert.ToString((source["F_QX_Subcontractors"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
-                    Kingdee.BOS.Core.Metadata.FormMetadata formMetadata0 = MetaDataServiceHelper.Load(base.Context, "BD_Supplier") as Kingdee.BOS.Core.Metadata.FormMetadata;
                     Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas0 = BusinessDataServiceHelper.Load(Context, formMetadata0.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter0);
                     // The supplier must be found by number, or First() throws.
                     var entryDatas0 = dsDatas0.First()["SupplierBank"] as DynamicObjectCollection;
@@ -105,7 +106,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
                 queryBuilderParemeter.FormId = "QX_PM_ConstructionContractReview";
                 queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FBillNo = '{0}'", Convert.ToString((source["F_QX_MainConBase"] as Kingdee.BOS.Orm.DataEntity.DynamicObject)["Number"]).Replace("'", "''"));
-                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "QX_PM_ConstructionContractReview") as Kingdee.BOS.Core.Metadata.FormMetadata;
                 Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
                 // Copies the main contract's current amount, invoiced amount and paid amount.
                 result["F_QX_phtAmount"] = dsDatas.First()["F_QX_NowAmount"];

@@ -66,6 +66,7 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
             
             
             //从清单工程里带字段到招标页面
+            Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "SD_PM_GCLQD") as Kingdee.BOS.Core.Metadata.FormMetadata;
             // Each target bill is linked and totalled from the bill of quantities it came from,
             // found through the per-bill id sets.
             foreach (ExtendedDataEntity result in e.Result.FindByEntityKey("FBillHead"))
@@ -74,7 +75,6 @@ namespace CYTEVIO.K3.PM.FB.Service.PlugIn
                 QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
                 queryBuilderParemeter.FormId = "SD_PM_GCLQD";
                 queryBuilderParemeter.FilterClauseWihtKey = string.Format(" FId = '{0}'", source["Id"]);
-                Kingdee.BOS.Core.Metadata.FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, "SD_PM_GCLQD") as Kingdee.BOS.Core.Metadata.FormMetadata;
                 Kingdee.BOS.Orm.DataEntity.DynamicObject[] dsDatas = BusinessDataServiceHelper.Load(Context, formMetadata.BusinessInfo.GetDynamicObjectType(), queryBuilderParemeter);
                 var entryDatas = dsDatas.First()["FEntity"] as DynamicObjectCollection;
 
